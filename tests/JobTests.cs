@@ -142,7 +142,7 @@ namespace KnowledgeForest.Tests {
         { "Twigfolio.exe","Twigfolio.exe" },
         { "ocr.ps1","ocr.ps1" },
         { "README.md","../../../../README.md" },
-        { "install.ps1","../../../../002_part/install.ps1" }
+        { "install.ps1","../../../../Setup/install.ps1" }
       };
       Assert.Equal(sources.Keys,(string[])setup.GetField("Payload",BindingFlags.NonPublic|BindingFlags.Static).GetValue(null));
       foreach(var file in sources)
