@@ -91,7 +91,7 @@ namespace KnowledgeForest {
         /// Every path is expanded into all its ancestors, e.g. "a/b/c" gives "a", "a/b" and
         /// "a/b/c". Blank paths and the inbox "待整理" are excluded.
         /// </summary>
-        string[] Categories() {return entries.Select(x=>x.Category).Where(x=>!string.IsNullOrWhiteSpace(x)&&x!="待整理").SelectMany(path=>{var parts=path.Split('/');return Enumerable.Range(1,parts.Length).Select(depth=>string.Join("/",parts.Take(depth)));}).Distinct().OrderBy(x=>x).ToArray();}
+        string[] Categories() {return entries.Select(x=>x.Category).Where(x=>!string.IsNullOrWhiteSpace(x)&&x!=Library.Inbox).SelectMany(path=>{var parts=path.Split('/');return Enumerable.Range(1,parts.Length).Select(depth=>string.Join("/",parts.Take(depth)));}).Distinct().OrderBy(x=>x).ToArray();}
 
         void Navigate(string category) {
             selectedCategory=category;selectedEntryId=null;
@@ -111,7 +111,7 @@ namespace KnowledgeForest {
         static bool MatchesCategory(Entry entry, string category) {
             if(category.Length==0)return true;
             // The inbox pseudo-category also holds every entry not yet "已完成", whatever its path.
-            if(category=="待整理")return entry.Category=="待整理"||entry.State!="已完成";
+            if(category==Library.Inbox)return entry.Category==Library.Inbox||entry.State!="已完成";
             // The "/" suffix keeps "ab" from matching the branch "a".
             return entry.Category==category||entry.Category.StartsWith(category+"/",StringComparison.Ordinal);
         }
@@ -119,28 +119,28 @@ namespace KnowledgeForest {
         void RefreshForest(string entryId, bool preserveDetail=false, bool resetScroll=false) {
             // A selected branch that no longer exists, for example after an edit, falls back to
             // the root. The inbox is always kept.
-            var categories=Categories();if(selectedCategory.Length>0&&selectedCategory!="待整理"&&!categories.Contains(selectedCategory))selectedCategory="";
+            var categories=Categories();if(selectedCategory.Length>0&&selectedCategory!=Library.Inbox&&!categories.Contains(selectedCategory))selectedCategory="";
             if(entryId!=null&&entries.FirstOrDefault(x=>x.Id==entryId) is Entry selected&&!MatchesCategory(selected,selectedCategory))selectedCategory=selected.Category;
             if(entryId!=null)selectedEntryId=entryId;
             var query=search.Text.Trim();
             var prefix=selectedCategory.Length==0?"":selectedCategory+"/";
             // Only direct children of the current branch are shown: with prefix "a/", "a/b" is
             // listed but "a/b/c" is not. No branches appear while searching or in the inbox.
-            var branches=query.Length==0&&selectedCategory!="待整理"?categories.Where(x=>x.StartsWith(prefix,StringComparison.Ordinal)&&x.IndexOf('/',prefix.Length)<0):Enumerable.Empty<string>();
+            var branches=query.Length==0&&selectedCategory!=Library.Inbox?categories.Where(x=>x.StartsWith(prefix,StringComparison.Ordinal)&&x.IndexOf('/',prefix.Length)<0):Enumerable.Empty<string>();
             IEnumerable<Entry> matching=entries;
             if(query.Length>0)matching=matching.Where(x=>string.Join("\n",new[]{x.Title,x.Tags,x.Original,x.Recognition,x.Body,x.Extra,x.Category}).IndexOf(query,StringComparison.CurrentCultureIgnoreCase)>=0);
-            else if(selectedCategory=="待整理")matching=matching.Where(x=>MatchesCategory(x,"待整理"));
+            else if(selectedCategory==Library.Inbox)matching=matching.Where(x=>MatchesCategory(x,Library.Inbox));
             else matching=matching.Where(x=>x.Category==selectedCategory);
             var current=entries.FirstOrDefault(x=>x.Id==selectedEntryId);
             // Opening an entry from a parent branch still lists only exact-category matches, so
             // the view switches to the entry's own category and renders again. In the second call
             // the two categories are equal, which ends the recursion.
-            if(entryId!=null&&current!=null&&query.Length==0&&selectedCategory!="待整理"&&current.Category!=selectedCategory){selectedCategory=current.Category;RefreshForest(entryId,preserveDetail);return;}
+            if(entryId!=null&&current!=null&&query.Length==0&&selectedCategory!=Library.Inbox&&current.Category!=selectedCategory){selectedCategory=current.Category;RefreshForest(entryId,preserveDetail);return;}
             var branchCounts=new Dictionary<string,int>();int inbox=0;
             // Each entry adds one to every ancestor path, so branch counts include descendants.
             // The inbox count also takes unfinished entries that already have a category.
-            foreach(var item in entries){if(MatchesCategory(item,"待整理"))inbox++;if(item.Category=="待整理")continue;var path="";foreach(var part in item.Category.Split('/')){path=path.Length==0?part:path+"/"+part;int count;branchCounts.TryGetValue(path,out count);branchCounts[path]=count+1;}}
-            var results=matching.ToList();forest.Render(selectedCategory,query,branches,results,inbox,entries.Count,key=>key=="待整理"?inbox:branchCounts.TryGetValue(key,out var cached)?cached:0,selectedEntryId,resetScroll:resetScroll);
+            foreach(var item in entries){if(MatchesCategory(item,Library.Inbox))inbox++;if(item.Category==Library.Inbox)continue;var path="";foreach(var part in item.Category.Split('/')){path=path.Length==0?part:path+"/"+part;int count;branchCounts.TryGetValue(path,out count);branchCounts[path]=count+1;}}
+            var results=matching.ToList();forest.Render(selectedCategory,query,branches,results,inbox,entries.Count,key=>key==Library.Inbox?inbox:branchCounts.TryGetValue(key,out var cached)?cached:0,selectedEntryId,resetScroll:resetScroll);
             // preserveDetail keeps another open entry, and any edit in progress, when a different
             // entry changes.
             if(!preserveDetail)ShowDetail(current);
@@ -193,7 +193,7 @@ namespace KnowledgeForest {
             // has at most 6 segments, each 1–80 characters with no newline. "待整理" may only stand
             // alone, never as a parent. An empty path splits into one empty segment and is
             // rejected.
-            if(string.IsNullOrWhiteSpace(title)||title.Trim().Length>250||normalized.Length>6||normalized.Any(x=>x.Length>80||x.Contains("\n")||x.Length==0)||(normalized.Length>1&&normalized[0]=="待整理")){notice.Text="请填写标题（最多 250 字）及有效的分类路径（最多 6 级）。";return;}
+            if(string.IsNullOrWhiteSpace(title)||title.Trim().Length>250||normalized.Length>6||normalized.Any(x=>x.Length>80||x.Contains("\n")||x.Length==0)||(normalized.Length>1&&normalized[0]==Library.Inbox)){notice.Text="请填写标题（最多 250 字）及有效的分类路径（最多 6 级）。";return;}
             // Edits go to a JSON copy, so a failed save leaves the in-memory entry unchanged.
             var next=Library.Json().Deserialize<Entry>(Library.Json().Serialize(entry));
             // ManualCategory is sticky: once the user changes the category, later model runs keep
@@ -233,7 +233,7 @@ namespace KnowledgeForest {
             if(capture.Images.Count==0&&string.IsNullOrWhiteSpace(capture.Text)){Open();notice.Text=capture.Issues.Count>0?string.Join("  ",capture.Issues):"未读取到文字或图片，可尝试粘贴或导入。";return;}
             // The title is the first trimmed line of text, or a fixed label for picture-only
             // captures. Images default to local OCR (Vision 1).
-            var entry=new Entry{Id=Guid.NewGuid().ToString("N"),Original=capture.Text,Images=new List<string>(),Title=string.IsNullOrWhiteSpace(capture.Text)?"图片资料":capture.Text.Trim().Split('\n')[0].Trim(),Category="待整理",State="待处理",Mode=settings.Mode,Vision=capture.Images.Count>0?1:0};
+            var entry=new Entry{Id=Guid.NewGuid().ToString("N"),Original=capture.Text,Images=new List<string>(),Title=string.IsNullOrWhiteSpace(capture.Text)?"图片资料":capture.Text.Trim().Split('\n')[0].Trim(),Category=Library.Inbox,State="待处理",Mode=settings.Mode,Vision=capture.Images.Count>0?1:0};
             if(entry.Title.Length>72)entry.Title=entry.Title.Substring(0,72);
             var writtenImages=new List<string>();
             string relative, path;
@@ -356,7 +356,7 @@ namespace KnowledgeForest {
                 // Model output under the reserved "待整理/" branch is refused. Tags are trimmed,
                 // deduplicated and joined with "，", one of the separators the reader splits on.
                 // Recognition text is replaced only in vision mode.
-                token.ThrowIfCancellationRequested();var chosenCategory=result.Validate(entry);if(chosenCategory.StartsWith("待整理/",StringComparison.Ordinal))throw new InvalidDataException("模型返回了保留分类下的分支，请重试。");if(!entry.ManualCategory)entry.Category=chosenCategory;entry.Title=result.title.Trim();entry.Tags=string.Join("，",result.tags.Select(x=>x.Trim()).Distinct());entry.Body=result.body;entry.Extra=entry.Mode==0?"":result.supplement;if(entry.Vision==2)entry.Recognition=result.recognition;entry.State="已完成";notice.Text="整理完成。";
+                token.ThrowIfCancellationRequested();var chosenCategory=result.Validate(entry);if(chosenCategory.StartsWith(Library.Inbox+"/",StringComparison.Ordinal))throw new InvalidDataException("模型返回了保留分类下的分支，请重试。");if(!entry.ManualCategory)entry.Category=chosenCategory;entry.Title=result.title.Trim();entry.Tags=string.Join("，",result.tags.Select(x=>x.Trim()).Distinct());entry.Body=result.body;entry.Extra=entry.Mode==0?"":result.supplement;if(entry.Vision==2)entry.Recognition=result.recognition;entry.State="已完成";notice.Text="整理完成。";
             }catch(OperationCanceledException) {
                 // A cancellation that did not come from this job's token is reported as a model
                 // timeout rather than a user cancel.
