@@ -174,9 +174,9 @@ namespace KnowledgeForest {
     public bool HasUsableKey() {
       try {
         return !string.IsNullOrWhiteSpace(Key());
-      } catch(System.Security.Cryptography.CryptographicException) {
+      } catch(CryptographicException) {
         return false;
-      } catch(System.FormatException) {
+      } catch(FormatException) {
         return false;
       }
     }
@@ -184,7 +184,7 @@ namespace KnowledgeForest {
     public bool HasSameEndpoint(string url) {
       try {
         return Processing.Endpoint(Url).Equals(Processing.Endpoint(url));
-      } catch(System.IO.InvalidDataException) {
+      } catch(InvalidDataException) {
         // A URL rejected with InvalidDataException never matches, even against itself.
         return false;
       }
@@ -193,17 +193,17 @@ namespace KnowledgeForest {
       // The URL is checked before the model name, so a URL problem is reported first.
       var endpoint=Processing.Endpoint(Url);
       if(string.IsNullOrWhiteSpace(Model))
-        throw new System.IO.InvalidDataException("请输入文本模型名。");
+        throw new InvalidDataException("请输入文本模型名。");
       // Loopback endpoints may run without a key; every other host needs one that decrypts to
       // non-blank text.
       if(!endpoint.IsLoopback&&!HasUsableKey())
-        throw new System.IO.InvalidDataException("请输入该服务的 API 密钥。");
+        throw new InvalidDataException("请输入该服务的 API 密钥。");
     }
     public bool CanConnect() {
       try {
         ValidateConnection();
         return true;
-      } catch(System.IO.InvalidDataException) {
+      } catch(InvalidDataException) {
         return false;
       }
     }
@@ -381,7 +381,7 @@ namespace KnowledgeForest {
         Background=background??Paper,
         BorderBrush=Line,
         BorderThickness=background==null?new Thickness(1):new Thickness(0),
-        Cursor=System.Windows.Input.Cursors.Hand,
+        Cursor=Cursors.Hand,
         HorizontalContentAlignment=HorizontalAlignment.Center
       };
       // The name lets the triggers below change the opacity of this border only.

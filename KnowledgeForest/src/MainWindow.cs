@@ -236,7 +236,6 @@ namespace KnowledgeForest {
             var entry=new Entry{Id=Guid.NewGuid().ToString("N"),Original=capture.Text,Images=new List<string>(),Title=string.IsNullOrWhiteSpace(capture.Text)?"图片资料":capture.Text.Trim().Split('\n')[0].Trim(),Category=Library.Inbox,State="待处理",Mode=settings.Mode,Vision=capture.Images.Count>0?1:0};
             if(entry.Title.Length>72)entry.Title=entry.Title.Substring(0,72);
             var writtenImages=new List<string>();
-            string relative, path;
             try{
                 // The dialog is skipped only when asking is turned off and the capture has no
                 // images and no issues. Cancelling returns before anything is written.
@@ -244,7 +243,7 @@ namespace KnowledgeForest {
                 // Image files are named id-index.img, with the index taken before adding, e.g.
                 // "<id>-0.img", "<id>-1.img". Each path is recorded before writing so a partial
                 // file is removed on failure.
-                foreach(var bytes in capture.Images){relative=entry.Id+"-"+entry.Images.Count+".img";path=library.ImagePath(relative);writtenImages.Add(path);File.WriteAllBytes(path,bytes);entry.Images.Add(relative);}
+                foreach(var bytes in capture.Images){var relative=entry.Id+"-"+entry.Images.Count+".img";var path=library.ImagePath(relative);writtenImages.Add(path);File.WriteAllBytes(path,bytes);entry.Images.Add(relative);}
                 library.Save(entry);
             }
             catch(Exception error){
@@ -284,7 +283,7 @@ namespace KnowledgeForest {
             }
             dialog.SizeChanged+=keepPopupOnWorkingArea;
             var root=new DockPanel();
-            var header=new DockPanel();var close=Ui.Button("×",dialog.Close,Ui.Mist,Ui.Pine,15);close.MinHeight=30;close.Width=33;close.Padding=new Thickness(0);close.Margin=new Thickness(8,0,0,0);close.FontSize=18;close.ToolTip="关闭";AutomationProperties.SetName(close,"关闭"+title);DockPanel.SetDock(close,Dock.Right);header.Children.Add(close);var icon=new Image{Source=Icon,Width=24,Height=24,Margin=new Thickness(0,0,9,0)};DockPanel.SetDock(icon,Dock.Left);header.Children.Add(icon);var heading=Ui.Text(title,13);heading.Foreground=Ui.Muted;heading.FontWeight=System.Windows.FontWeights.SemiBold;heading.VerticalAlignment=VerticalAlignment.Center;header.Children.Add(heading);header.MouseLeftButtonDown+=(sender,e)=>{if(e.LeftButton==MouseButtonState.Pressed)dialog.DragMove();};var headerBorder=new Border{Child=header,Background=Ui.Mist,CornerRadius=new CornerRadius(18,18,0,0),Padding=new Thickness(20,11,17,10)};DockPanel.SetDock(headerBorder,Dock.Top);root.Children.Add(headerBorder);
+            var header=new DockPanel();var close=Ui.Button("×",dialog.Close,Ui.Mist,Ui.Pine,15);close.MinHeight=30;close.Width=33;close.Padding=new Thickness(0);close.Margin=new Thickness(8,0,0,0);close.FontSize=18;close.ToolTip="关闭";AutomationProperties.SetName(close,"关闭"+title);DockPanel.SetDock(close,Dock.Right);header.Children.Add(close);var icon=new Image{Source=Icon,Width=24,Height=24,Margin=new Thickness(0,0,9,0)};DockPanel.SetDock(icon,Dock.Left);header.Children.Add(icon);var heading=Ui.Text(title,13);heading.Foreground=Ui.Muted;heading.FontWeight=FontWeights.SemiBold;heading.VerticalAlignment=VerticalAlignment.Center;header.Children.Add(heading);header.MouseLeftButtonDown+=(sender,e)=>{if(e.LeftButton==MouseButtonState.Pressed)dialog.DragMove();};var headerBorder=new Border{Child=header,Background=Ui.Mist,CornerRadius=new CornerRadius(18,18,0,0),Padding=new Thickness(20,11,17,10)};DockPanel.SetDock(headerBorder,Dock.Top);root.Children.Add(headerBorder);
             actions=new WrapPanel();var actionsBorder=new Border{Child=actions,Padding=new Thickness(23,13,18,7),BorderBrush=Ui.Line,BorderThickness=new Thickness(0,1,0,0),Background=Ui.Paper,CornerRadius=new CornerRadius(0,0,18,18)};DockPanel.SetDock(actionsBorder,Dock.Bottom);root.Children.Add(actionsBorder);
             panel=new StackPanel{Margin=new Thickness(26,18,26,15)};root.Children.Add(new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,PanningMode=PanningMode.VerticalOnly});
             dialog.Content=new Border{Child=root,Background=Ui.Paper,BorderThickness=new Thickness(1),BorderBrush=Ui.Line,CornerRadius=new CornerRadius(19),Margin=new Thickness(18),Effect=new DropShadowEffect{BlurRadius=24,ShadowDepth=4,Opacity=.27,Color=Color.FromRgb(20,44,33)}};
@@ -299,7 +298,7 @@ namespace KnowledgeForest {
                 ComboBox modes=null, visions=null;CheckBox remember=null;
                 if(chooseMode){panel.Children.Add(Ui.Text("整理模式",17));modes=Ui.Choices(Processing.Modes,entry.Mode);panel.Children.Add(modes);if(allowRemember){remember=new CheckBox{Content="下次不再弹出选择",Margin=new Thickness(0,0,0,14)};panel.Children.Add(remember);}}
                 if(entry.Vision>0){panel.Children.Add(Ui.Text("识图方式",17));visions=Ui.Choices(new[]{"仅识别图片文字（本机 OCR）","识别图片文字和画面（视觉模型）","保留待处理"},entry.Vision-1);panel.Children.Add(visions);}
-                var original=entry.Original;if(!string.IsNullOrWhiteSpace(original))Ui.Field(panel,"原文预览",original,true,true);
+                if(!string.IsNullOrWhiteSpace(entry.Original))Ui.Field(panel,"原文预览",entry.Original,true,true);
                 if(capture!=null)foreach(var bytes in capture.Images)panel.Children.Add(Preview(()=>new MemoryStream(bytes),340,130));
                 var yes=Ui.Button("确认",()=>dialog.DialogResult=true,Ui.Pine,Ui.Ivory);yes.IsDefault=true;actions.Children.Add(yes);
                 var no=Ui.Button("取消",()=>dialog.DialogResult=false);no.IsCancel=true;actions.Children.Add(no);
